@@ -34,6 +34,7 @@ class Exemplo
                     resposta = "producao: " + resposta + Environment.NewLine + "homologacao: " + homologacao;
                     break;
                 case "EnviarLoteRpsSincrono": plugin.BeltaroEnviarLoteRpsSincrono(Ler<BeltaroEnviarLoteRpsEnvio>(args[1]), url, null, 1, 0, ref resposta); break;
+                case "EnviarLoteRps": plugin.BeltaroEnviarLoteRps(Ler<BeltaroEnviarLoteRpsEnvio>(args[1]), url, null, ref resposta); break;
                 case "ConsultarLoteRps": plugin.BeltaroConsultarLoteRps(Ler<BeltaroConsultarLoteRpsEnvio>(args[1]), url, null, ref resposta); break;
                 case "ConsultarNfseRps": plugin.BeltaroConsultarNfseRps(Ler<BeltaroConsultarNfseRpsEnvio>(args[1]), url, null, ref resposta); break;
                 case "ConsultarNfse": plugin.BeltaroConsultarNfse(Ler<BeltaroConsultarNfseEnvio>(args[1]), url, null, ref resposta); break;

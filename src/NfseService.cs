@@ -24,5 +24,33 @@ namespace proxy_prod
         {
             return (string)Invoke("ConsultarNfseFaixa", new object[] { nfseCabecMsg, nfseDadosMsg })[0];
         }
+
+        [SoapDocumentMethod(RequestNamespace = NS, ResponseNamespace = NS)]
+        [return: XmlElement("outputXML")]
+        public string GerarNfse(string nfseCabecMsg, string nfseDadosMsg)
+        {
+            return (string)Invoke("GerarNfse", new object[] { nfseCabecMsg, nfseDadosMsg })[0];
+        }
+
+        [SoapDocumentMethod(RequestNamespace = NS, ResponseNamespace = NS)]
+        [return: XmlElement("outputXML")]
+        public string RecepcionarLoteRps(string nfseCabecMsg, string nfseDadosMsg)
+        {
+            return (string)Invoke("RecepcionarLoteRps", new object[] { nfseCabecMsg, nfseDadosMsg })[0];
+        }
+
+        [SoapDocumentMethod(RequestNamespace = NS, ResponseNamespace = NS)]
+        [return: XmlElement("outputXML")]
+        public string ConsultarLoteRps(string nfseCabecMsg, string nfseDadosMsg)
+        {
+            return (string)Invoke("ConsultarLoteRps", new object[] { nfseCabecMsg, nfseDadosMsg })[0];
+        }
+
+        [SoapDocumentMethod(RequestNamespace = NS, ResponseNamespace = NS)]
+        [return: XmlElement("outputXML")]
+        public string CancelarNfse(string nfseCabecMsg, string nfseDadosMsg)
+        {
+            return (string)Invoke("CancelarNfse", new object[] { nfseCabecMsg, nfseDadosMsg })[0];
+        }
     }
 }

@@ -63,10 +63,74 @@ namespace plugins
             Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
+        /// <summary>
+        /// With gerarNFSe = sim the first RPS is issued through GerarNfse, the reply is kept as
+        /// lotes/&lt;CpfCnpj&gt;.&lt;Numero&gt; and the NFS-e number is answered as the protocol, which
+        /// BeltaroConsultarLoteRps reads back. Otherwise the batch goes through RecepcionarLoteRps.
+        /// </summary>
+        public void BeltaroEnviarLoteRps(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            Log.WriteLine("plugin_simpliss203 BeltaroEnviarLoteRps " + VERSAO);
+            string cpfCnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
+            if (!Funcoes.FunGenericas.BuscaComplementosConfigurador(cpfCnpj, "gerarNFSe").Equals("sim", StringComparison.OrdinalIgnoreCase))
+            {
+                resposta = ChamarServico(ConverteEnviarLoteRpsEnvio(envio.EnviarLoteRpsEnvio, envio), url, certificado, (servico, xml) => servico.RecepcionarLoteRps(CABECALHO, xml));
+                return;
+            }
+            string text = ChamarServico(ConverteGerarNfseEnvio(envio), url, certificado, (servico, xml) => servico.GerarNfse(CABECALHO, xml));
+            try
+            {
+                XmlDocument xmlDocument = new XmlDocument();
+                xmlDocument.LoadXml(text);
+                XmlNodeList listaMensagemRetorno = xmlDocument.GetElementsByTagName("ListaMensagemRetorno", "*");
+                if (listaMensagemRetorno.Count > 0 && listaMensagemRetorno[0].HasChildNodes)
+                {
+                    resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" + xmlDocument.GetElementsByTagName("Codigo", "*")[0].InnerText + "</Codigo><Mensagem>" + xmlDocument.GetElementsByTagName("Mensagem", "*")[0].InnerText + "</Mensagem><Correcao>" + xmlDocument.GetElementsByTagName("Correcao", "*")[0].InnerText + "</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                    return;
+                }
+                string numero = xmlDocument.GetElementsByTagName("Numero", "*")[0].InnerText;
+                Directory.CreateDirectory("lotes");
+                File.WriteAllText(Path.Combine("lotes", cpfCnpj + "." + numero), text);
+                resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</NumeroLote><DataRecebimento>" + xmlDocument.GetElementsByTagName("DataEmissao", "*")[0].InnerText + "</DataRecebimento><Protocolo>" + numero + "</Protocolo></EnviarLoteRpsResposta>";
+            }
+            catch (Exception ex)
+            {
+                Log.WriteLine("Nota com erro: catch " + ex.Message);
+                resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + ex.Message + "</Mensagem><Correcao>Verificar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+            }
+        }
+
+        /// <summary>
+        /// Serializes the request in the ABRASF namespace, posts it with CABECALHO through the given
+        /// NfseService operation and returns the reply without a leading byte-order mark.
+        /// </summary>
+        private string ChamarServico(object envio, string url, X509Certificate2 certificado, Func<NfseService, string, string> operacao)
+        {
+            XmlSerializerNamespaces xmlSerializerNamespaces = new XmlSerializerNamespaces();
+            xmlSerializerNamespaces.Add(string.Empty, "http://www.abrasf.org.br/nfse.xsd");
+            MemoryStream stream = new MemoryStream();
+            new XmlSerializer(envio.GetType()).Serialize(stream, envio, xmlSerializerNamespaces);
+            string xml = Encoding.UTF8.GetString(stream.ToArray());
+            Log.WriteLine("ENVIO convertido\r\n" + xml);
+            NfseService nfseService = new NfseService();
+            nfseService.Url = url;
+            ServicePointManager.Expect100Continue = false;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
+            if (url.StartsWith("https"))
+            {
+                nfseService.ClientCertificates.Add(certificado);
+            }
+            string text = operacao(nfseService, xml);
+            Log.WriteLine("RESPOSTA\r\n" + text);
+            return text.TrimStart('\ufeff');
+        }
+
 		public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
 		{
-			// The whole query runs only when the provider's "gerarNFSe" setting equals "sim",
-			// ignoring case. For any other value, resposta is returned untouched.
+			// With the provider's "gerarNFSe" setting equal to "sim", ignoring case, the batch was
+			// sent as a single NFS-e and is answered from the kept file or a number-range query.
+			// For any other value the service's own batch query answers.
 			string conf = Funcoes.FunGenericas.BuscaComplementosConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, "gerarNFSe");
 			if(conf.Equals("sim", StringComparison.OrdinalIgnoreCase))
 			{
@@ -78,8 +142,8 @@ namespace plugins
 					// relative to the current working directory. Its contents take priority over
 					// calling the service.
 					string nomeArquivo = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
-					if(File.Exists(@"lotes\" + nomeArquivo)) {
-						StreamReader sr = new StreamReader(@"lotes\" + nomeArquivo);
+					if(File.Exists(Path.Combine("lotes", nomeArquivo))) {
+						StreamReader sr = new StreamReader(Path.Combine("lotes", nomeArquivo));
 						arq = sr.ReadToEnd();
 						Log.WriteLine("RESPOSTA ARQUIVO:\n" + arq);
 						sr.Close();
@@ -142,6 +206,11 @@ namespace plugins
 				{
 					resposta = GerarRespostaErroConsultarLote("E99", "Resposta vazia da consulta via serviço.", "Verificar Log do integrador para identificar erro.");
 				}
+			}
+			else
+			{
+				Log.WriteLine("plugin_simpliss203 BeltaroConsultarLoteRps " + VERSAO);
+				resposta = ChamarServico(ConverteConsultarLoteRpsEnvio(envio.ConsultarLoteRpsEnvio), url, certificado, (servico, xml) => servico.ConsultarLoteRps(CABECALHO, xml));
 			}
 		}
 

@@ -1,0 +1,132 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml;
+using System.Xml.Serialization;
+using nfsecomum;
+using nfsetipos;
+using Xunit;
+
+// The SimplISS stand-in, started once on a free loopback port for the tests that call the service.
+public class SimplISS
+{
+    public readonly string Url;
+
+    public SimplISS()
+    {
+        TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+        livre.Stop();
+        new simpliss.Servidor(porta);
+        Url = "http://localhost:" + porta + "/";
+    }
+}
+
+// Each test uses a provider of its own, so the settings and the NFS-e it issues stay apart.
+public class ServicoTests : IClassFixture<SimplISS>
+{
+    readonly IPluginSolucao plugin = new plugins.plugin_simpliss203();
+    readonly string url;
+
+    public ServicoTests(SimplISS simpliss)
+    {
+        url = simpliss.Url;
+    }
+
+    static T Ler<T>(string arquivo)
+    {
+        using (StreamReader leitor = new StreamReader(arquivo))
+            return (T)new XmlSerializer(typeof(T)).Deserialize(leitor);
+    }
+
+    static void Configurar(string cnpj, params string[] linhas)
+    {
+        Directory.CreateDirectory("complementos");
+        File.WriteAllLines(Path.Combine("complementos", cnpj + ".ini"), linhas);
+    }
+
+    static string Primeiro(string xml, string nome)
+    {
+        XmlDocument documento = new XmlDocument();
+        documento.LoadXml(xml);
+        XmlNodeList nos = documento.GetElementsByTagName(nome, "*");
+        return nos.Count > 0 ? nos[0].InnerText : null;
+    }
+
+    string Enviar(string cnpj, string rps)
+    {
+        BeltaroEnviarLoteRpsEnvio envio = Ler<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml");
+        envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item = cnpj;
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = rps;
+        string resposta = null;
+        plugin.BeltaroEnviarLoteRps(envio, url, null, ref resposta);
+        return resposta;
+    }
+
+    string ConsultarLote(string cnpj, string protocolo)
+    {
+        BeltaroConsultarLoteRpsEnvio envio = Ler<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps.xml");
+        envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item = cnpj;
+        envio.ConsultarLoteRpsEnvio.Protocolo = protocolo;
+        string resposta = null;
+        plugin.BeltaroConsultarLoteRps(envio, url, null, ref resposta);
+        return resposta;
+    }
+
+    [Fact]
+    public void GerarNfseGuardaARespostaEOLoteEConsultadoPeloArquivoEDepoisPelaFaixa()
+    {
+        Configurar("10000000000101", "gerarNFSe=sim");
+        string numero = Primeiro(Enviar("10000000000101", "0042"), "Protocolo");
+        string guardado = File.ReadAllText(Path.Combine("lotes", "10000000000101." + numero));
+        Assert.Equal("14.01", Primeiro(guardado, "ItemListaServico"));
+        Assert.Equal("5.00", Primeiro(guardado, "ValorIss"));
+        Assert.Equal("4520001", Primeiro(guardado, "CodigoCnae"));
+
+        string doArquivo = ConsultarLote("10000000000101", numero);
+        Assert.Equal("4", Primeiro(doArquivo, "Situacao"));
+        Assert.Equal(numero, Primeiro(doArquivo, "Numero"));
+        Assert.Contains("<IdentificacaoRps><Numero>42</Numero><Serie>A</Serie>", doArquivo);
+
+        File.Delete(Path.Combine("lotes", "10000000000101." + numero));
+        string daFaixa = ConsultarLote("10000000000101", numero);
+        Assert.Equal("4", Primeiro(daFaixa, "Situacao"));
+        Assert.Equal(numero, Primeiro(daFaixa, "Numero"));
+        Assert.Contains("<IdentificacaoRps><Numero>42</Numero><Serie>E</Serie>", daFaixa);
+    }
+
+    [Fact]
+    public void LoteRecebidoPeloServicoEConsultadoPeloProtocolo()
+    {
+        string recebido = Enviar("10000000000202", "7");
+        string protocolo = Primeiro(recebido, "Protocolo");
+        Assert.Equal("1", Primeiro(recebido, "NumeroLote"));
+        string lote = ConsultarLote("10000000000202", protocolo);
+        Assert.Equal("4", Primeiro(lote, "Situacao"));
+        Assert.NotNull(Primeiro(lote, "CodigoVerificacao"));
+        Assert.Contains("<IdentificacaoRps><Numero>7</Numero><Serie>A</Serie>", lote);
+        Assert.Null(Primeiro(lote, "ListaMensagemRetorno"));
+    }
+
+    [Fact]
+    public void OMesmoRpsDuasVezesTrazARecusaDoServico()
+    {
+        Configurar("10000000000303", "gerarNFSe=sim");
+        Assert.NotNull(Primeiro(Enviar("10000000000303", "5"), "Protocolo"));
+        string segunda = Enviar("10000000000303", "5");
+        Assert.Equal("E10", Primeiro(segunda, "Codigo"));
+        Assert.Null(Primeiro(segunda, "Protocolo"));
+    }
+
+    [Fact]
+    public void EnviaISSeEnviaCNAENaoDeixamValorIssECodigoCnaeDeFora()
+    {
+        Configurar("10000000000404", "gerarNFSe=sim", "enviaISS=nao", "enviaCNAE=nao");
+        string numero = Primeiro(Enviar("10000000000404", "1"), "Protocolo");
+        string guardado = File.ReadAllText(Path.Combine("lotes", "10000000000404." + numero));
+        Assert.Null(Primeiro(guardado, "ValorIss"));
+        Assert.Null(Primeiro(guardado, "CodigoCnae"));
+        Assert.Equal("100.00", Primeiro(guardado, "ValorServicos"));
+    }
+}
