@@ -38,6 +38,7 @@ class Exemplo
                 case "ConsultarLoteRps": plugin.BeltaroConsultarLoteRps(Ler<BeltaroConsultarLoteRpsEnvio>(args[1]), url, null, ref resposta); break;
                 case "ConsultarNfseRps": plugin.BeltaroConsultarNfseRps(Ler<BeltaroConsultarNfseRpsEnvio>(args[1]), url, null, ref resposta); break;
                 case "ConsultarNfse": plugin.BeltaroConsultarNfse(Ler<BeltaroConsultarNfseEnvio>(args[1]), url, null, ref resposta); break;
+                case "CancelarNfse": plugin.BeltaroCancelarNfse(Ler<BeltaroCancelarNfseEnvio>(args[1]), url, null, ref resposta); break;
                 default:
                     Console.WriteLine("operacao desconhecida: " + args[0]);
                     return 2;

@@ -101,6 +101,15 @@ namespace plugins
         }
 
         /// <summary>
+        /// Cancels an NFS-e through the service's CancelarNfse; resposta is its reply.
+        /// </summary>
+        public void BeltaroCancelarNfse(BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            Log.WriteLine("plugin_simpliss203 BeltaroCancelarNfse " + VERSAO);
+            resposta = ChamarServico(ConverteCancelarNfseEnvio(envio.CancelarNfseEnvio), url, certificado, (servico, xml) => servico.CancelarNfse(CABECALHO, xml));
+        }
+
+        /// <summary>
         /// Serializes the request in the ABRASF namespace, posts it with CABECALHO through the given
         /// NfseService operation and returns the reply without a leading byte-order mark.
         /// </summary>

@@ -129,4 +129,59 @@ public class ServicoTests : IClassFixture<SimplISS>
         Assert.Null(Primeiro(guardado, "CodigoCnae"));
         Assert.Equal("100.00", Primeiro(guardado, "ValorServicos"));
     }
+
+    string ConsultarRps(string cnpj, string rps)
+    {
+        BeltaroConsultarNfseRpsEnvio envio = Ler<BeltaroConsultarNfseRpsEnvio>("ConsultarNfseRps.xml");
+        envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item = cnpj;
+        envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = rps;
+        string resposta = null;
+        plugin.BeltaroConsultarNfseRps(envio, url, null, ref resposta);
+        return resposta;
+    }
+
+    [Fact]
+    public void NfseEncontradaPeloRpsERpsDesconhecidoRecusado()
+    {
+        Configurar("10000000000505", "gerarNFSe=sim");
+        string numero = Primeiro(Enviar("10000000000505", "8"), "Protocolo");
+        string emitida = File.ReadAllText(Path.Combine("lotes", "10000000000505." + numero));
+        string achada = ConsultarRps("10000000000505", "8");
+        Assert.Equal(numero, Primeiro(achada, "Numero"));
+        Assert.Equal(Primeiro(emitida, "CodigoVerificacao"), Primeiro(achada, "CodigoVerificacao"));
+        Assert.Contains("<IdentificacaoRps><Numero>8</Numero><Serie>A</Serie>", achada);
+        Assert.Equal("E4", Primeiro(ConsultarRps("10000000000505", "9"), "Codigo"));
+    }
+
+    [Fact]
+    public void FaixaComNumerosDoAnoDevolveAPrimeiraNfse()
+    {
+        Configurar("10000000000606", "gerarNFSe=sim");
+        string primeira = Primeiro(Enviar("10000000000606", "11"), "Protocolo");
+        string segunda = Primeiro(Enviar("10000000000606", "12"), "Protocolo");
+        BeltaroConsultarNfseEnvio envio = Ler<BeltaroConsultarNfseEnvio>("ConsultarNfse.xml");
+        envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item = "10000000000606";
+        envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = "2026" + primeira.PadLeft(8, '0');
+        envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseFinal = "2026" + segunda.PadLeft(8, '0');
+        string resposta = null;
+        plugin.BeltaroConsultarNfse(envio, url, null, ref resposta);
+        Assert.Equal(primeira, Primeiro(resposta, "Numero"));
+        Assert.Contains("<IdentificacaoRps><Numero>11</Numero>", resposta);
+    }
+
+    [Fact]
+    public void NfseCanceladaEOSegundoCancelamentoRecusado()
+    {
+        Configurar("10000000000707", "gerarNFSe=sim");
+        string numero = Primeiro(Enviar("10000000000707", "3"), "Protocolo");
+        BeltaroCancelarNfseEnvio envio = Ler<BeltaroCancelarNfseEnvio>("CancelarNfse.xml");
+        envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = "10000000000707";
+        envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = "2026" + numero.PadLeft(8, '0');
+        string cancelada = null, outraVez = null;
+        plugin.BeltaroCancelarNfse(envio, url, null, ref cancelada);
+        plugin.BeltaroCancelarNfse(envio, url, null, ref outraVez);
+        Assert.NotNull(Primeiro(cancelada, "DataHora"));
+        Assert.Null(Primeiro(cancelada, "ListaMensagemRetorno"));
+        Assert.Equal("E79", Primeiro(outraVez, "Codigo"));
+    }
 }

@@ -157,4 +157,6 @@ namespace nfsetipos
         public tcCredenciais Credenciais;
         public ConsultarNfseFaixaEnvio ConsultarNfseFaixaEnvio;
     }
+
+    public class BeltaroCancelarNfseEnvio { public CancelarNfseEnvio CancelarNfseEnvio; }
 }
