@@ -3,7 +3,6 @@
 // it runs. Start: mono SimplISS.exe <port>
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security;
@@ -75,10 +74,25 @@ namespace simpliss
             return long.Parse(texto);
         }
 
+        static Nfse PorRps(string prestador, XmlNode identificacaoRps)
+        {
+            return new Nfse { Prestador = prestador, Rps = Valor(identificacaoRps, "Numero"), Serie = Valor(identificacaoRps, "Serie"), Tipo = Valor(identificacaoRps, "Tipo") };
+        }
+
+        static bool MesmoRps(Nfse nota, Nfse outra)
+        {
+            return nota.Prestador == outra.Prestador && Numero(nota.Rps) == Numero(outra.Rps) && nota.Serie == outra.Serie && Numero(nota.Tipo) == Numero(outra.Tipo);
+        }
+
+        static string Resposta(string raiz, string conteudo)
+        {
+            return "<" + raiz + " xmlns=\"" + NS + "\">" + conteudo + "</" + raiz + ">";
+        }
+
         static string Erro(string raiz, string codigo, string mensagem, string correcao)
         {
-            return "<" + raiz + " xmlns=\"" + NS + "\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>"
-                + mensagem + "</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno></ListaMensagemRetorno></" + raiz + ">";
+            return Resposta(raiz, "<ListaMensagemRetorno><MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + mensagem
+                + "</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno></ListaMensagemRetorno>");
         }
 
         static string Agora()
@@ -96,13 +110,12 @@ namespace simpliss
 
         string Responder(string operacao, string dadosMsg)
         {
-            XmlDocument dados = new XmlDocument();
-            XmlElement envio = null;
             string raiz = operacao == "RecepcionarLoteRps" ? "EnviarLoteRpsResposta" : operacao + "Resposta";
             try
             {
+                XmlDocument dados = new XmlDocument();
                 dados.LoadXml(dadosMsg.TrimStart('\ufeff'));
-                envio = dados.DocumentElement;
+                XmlElement envio = dados.DocumentElement;
                 switch (operacao)
                 {
                     case "GerarNfse":
@@ -112,22 +125,20 @@ namespace simpliss
                         List<Nfse> lote;
                         if (!lotes.TryGetValue(Valor(envio, "Protocolo"), out lote))
                             return Erro(raiz, "E86", "Protocolo " + Valor(envio, "Protocolo") + " nao encontrado.", "Confira o protocolo devolvido no envio do lote.");
-                        return "<" + raiz + " xmlns=\"" + NS + "\"><Situacao>4</Situacao><ListaNfse>" + CompNfse(lote) + "</ListaNfse></" + raiz + ">";
+                        return Resposta(raiz, "<Situacao>4</Situacao><ListaNfse>" + CompNfse(lote) + "</ListaNfse>");
                     case "ConsultarNfseRps":
-                        string prestador = Valor(envio, "Prestador", "CpfCnpj");
-                        long rps = Numero(Valor(envio, "IdentificacaoRps", "Numero"));
-                        Nfse nota = notas.FirstOrDefault(n => n.Prestador == prestador && Numero(n.Rps) == rps
-                            && n.Serie == Valor(envio, "IdentificacaoRps", "Serie") && Numero(n.Tipo) == Numero(Valor(envio, "IdentificacaoRps", "Tipo")));
+                        Nfse procurada = PorRps(Valor(envio, "Prestador", "CpfCnpj"), envio["IdentificacaoRps", NS]);
+                        Nfse nota = notas.FirstOrDefault(n => MesmoRps(n, procurada));
                         if (nota == null)
-                            return Erro(raiz, "E4", "RPS " + rps + " nao encontrado.", "Confira o numero, a serie e o tipo do RPS.");
-                        return "<" + raiz + " xmlns=\"" + NS + "\">" + CompNfse(new[] { nota }) + "</" + raiz + ">";
+                            return Erro(raiz, "E4", "RPS " + procurada.Rps + " nao encontrado.", "Confira o numero, a serie e o tipo do RPS.");
+                        return Resposta(raiz, CompNfse(new[] { nota }));
                     case "ConsultarNfseFaixa":
-                        prestador = Valor(envio, "Prestador", "CpfCnpj");
+                        string prestador = Valor(envio, "Prestador", "CpfCnpj");
                         long inicial = Numero(Valor(envio, "Faixa", "NumeroNfseInicial")), final = Numero(Valor(envio, "Faixa", "NumeroNfseFinal"));
                         List<Nfse> faixa = notas.Where(n => n.Prestador == prestador && n.Numero >= inicial && n.Numero <= final).ToList();
                         if (faixa.Count == 0)
                             return Erro(raiz, "E11", "Nenhuma NFS-e entre " + inicial + " e " + final + ".", "Confira a faixa de numeros.");
-                        return "<" + raiz + " xmlns=\"" + NS + "\"><ListaNfse>" + CompNfse(faixa) + "</ListaNfse></" + raiz + ">";
+                        return Resposta(raiz, "<ListaNfse>" + CompNfse(faixa) + "</ListaNfse>");
                     case "CancelarNfse":
                         XmlNode pedido = envio["Pedido", NS];
                         prestador = Valor(pedido, "InfPedidoCancelamento", "IdentificacaoNfse", "CpfCnpj");
@@ -138,11 +149,11 @@ namespace simpliss
                         if (nota.Cancelamento != null)
                             return Erro(raiz, "E79", "NFS-e " + numero + " ja cancelada.", "Nenhuma.");
                         nota.Cancelamento = "<NfseCancelamento><Confirmacao><Pedido>" + pedido.InnerXml + "</Pedido><DataHora>" + Agora() + "</DataHora></Confirmacao></NfseCancelamento>";
-                        return "<" + raiz + " xmlns=\"" + NS + "\"><RetCancelamento>" + nota.Cancelamento + "</RetCancelamento></" + raiz + ">";
+                        return Resposta(raiz, "<RetCancelamento>" + nota.Cancelamento + "</RetCancelamento>");
                 }
                 return Erro(raiz, "E999", "Operacao " + operacao + " desconhecida.", "Nenhuma.");
             }
-            catch (Exception ex) when (ex is XmlException || ex is FormatException || ex is ArgumentNullException || ex is NullReferenceException)
+            catch (Exception ex)
             {
                 return Erro(raiz, "E160", "Arquivo enviado fora da estrutura do arquivo XML de entrada: " + SecurityElement.Escape(ex.Message), "Envie um XML dentro do schema.");
             }
@@ -155,20 +166,12 @@ namespace simpliss
             List<Nfse> novas = new List<Nfse>();
             foreach (XmlElement inf in envio.GetElementsByTagName("InfDeclaracaoPrestacaoServico", NS))
             {
-                Nfse nova = new Nfse
-                {
-                    Prestador = Valor(inf, "Prestador", "CpfCnpj"),
-                    Rps = Valor(inf, "Rps", "IdentificacaoRps", "Numero"),
-                    Serie = Valor(inf, "Rps", "IdentificacaoRps", "Serie"),
-                    Tipo = Valor(inf, "Rps", "IdentificacaoRps", "Tipo"),
-                    Declaracao = inf.OuterXml
-                };
-                if (notas.Concat(novas).Any(n => n.Prestador == nova.Prestador && Numero(n.Rps) == Numero(nova.Rps) && n.Serie == nova.Serie && Numero(n.Tipo) == Numero(nova.Tipo)))
+                Nfse nova = PorRps(Valor(inf, "Prestador", "CpfCnpj"), inf["Rps", NS]["IdentificacaoRps", NS]);
+                nova.Declaracao = inf.OuterXml;
+                if (notas.Concat(novas).Any(n => MesmoRps(n, nova)))
                     return Erro(raiz, "E10", "RPS " + nova.Rps + " serie " + nova.Serie + " ja emitido.", "Consulte a NFS-e deste RPS.");
                 novas.Add(nova);
             }
-            if (novas.Count == 0)
-                return Erro(raiz, "E160", "Nenhum RPS no envio.", "Envie ao menos um RPS.");
             foreach (Nfse nova in novas)
             {
                 nova.Numero = notas.Count + 1;
@@ -178,11 +181,11 @@ namespace simpliss
                 notas.Add(nova);
             }
             if (raiz == "GerarNfseResposta")
-                return "<" + raiz + " xmlns=\"" + NS + "\"><ListaNfse>" + CompNfse(novas) + "</ListaNfse></" + raiz + ">";
+                return Resposta(raiz, "<ListaNfse>" + CompNfse(novas) + "</ListaNfse>");
             string protocolo = Guid.NewGuid().ToString("N");
             lotes[protocolo] = novas;
-            return "<" + raiz + " xmlns=\"" + NS + "\"><NumeroLote>" + Valor(envio, "LoteRps", "NumeroLote") + "</NumeroLote><DataRecebimento>" + Agora()
-                + "</DataRecebimento><Protocolo>" + protocolo + "</Protocolo></" + raiz + ">";
+            return Resposta(raiz, "<NumeroLote>" + Valor(envio, "LoteRps", "NumeroLote") + "</NumeroLote><DataRecebimento>" + Agora()
+                + "</DataRecebimento><Protocolo>" + protocolo + "</Protocolo>");
         }
     }
 }
