@@ -49,9 +49,7 @@ namespace simpliss
                 XmlDocument envelope = new XmlDocument();
                 envelope.Load(contexto.Request.InputStream);
                 XmlNode operacao = envelope.DocumentElement.SelectSingleNode("*[local-name()='Body']/*");
-                string saida;
-                lock (notas)
-                    saida = Responder(operacao.LocalName, operacao["nfseDadosMsg", operacao.NamespaceURI].InnerText);
+                string saida = Responder(operacao.LocalName, operacao["nfseDadosMsg", operacao.NamespaceURI].InnerText);
                 byte[] corpo = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><"
                     + operacao.LocalName + "Response xmlns=\"" + operacao.NamespaceURI + "\"><outputXML>" + SecurityElement.Escape(saida)
                     + "</outputXML></" + operacao.LocalName + "Response></soap:Body></soap:Envelope>");
