@@ -191,6 +191,7 @@ namespace plugins
 							InscricaoMunicipal = envio.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal,
 							CpfCnpj = new tcCpfCnpj
 							{
+								ItemElementName = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName,
 								Item = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item
 							}
 						},
@@ -593,10 +594,10 @@ namespace plugins
                 nfse_simpliss203.tcInfRps rps = result.LoteRps.ListaRps[num].InfDeclaracaoPrestacaoServico.Rps;
                 tcInfRps rps2 = orig.LoteRps.ListaRps[num].InfDeclaracaoPrestacaoServico.Rps;
                 tcInfDeclaracaoPrestacaoServico infDeclaracaoPrestacaoServico2 = orig.LoteRps.ListaRps[num].InfDeclaracaoPrestacaoServico;
-                // The ids are built by prefixing the source ids: "LT" for the batch, "I" plus the
-                // batch id for the declaration, and "R" for the RPS. If the batch id is "10", that
-                // gives "LT10" and "I10".
-                result.LoteRps.ListaRps[num].InfDeclaracaoPrestacaoServico.Id = "I" + orig.LoteRps.Id;
+                // The ids are built by prefixing the source ids: "LT" for the batch, "I" for the
+                // declaration and "R" for the RPS, both of these with the RPS id. If the batch id is
+                // "10" and the RPS id "3", that gives "LT10", "I3" and "R3".
+                result.LoteRps.ListaRps[num].InfDeclaracaoPrestacaoServico.Id = "I" + rps2.Id;
                 infDeclaracaoPrestacaoServico.Servico = new nfse_simpliss203.tcDadosServico();
                 nfse_simpliss203.tcDadosServico servico = infDeclaracaoPrestacaoServico.Servico;
                 tcDadosServico servico2 = infDeclaracaoPrestacaoServico2.Servico;
@@ -710,11 +711,13 @@ namespace plugins
                         endereco.Endereco = tcDadosTomador2.Endereco.Endereco;
                         endereco.Numero = tcDadosTomador2.Endereco.Numero;
                         endereco.Complemento = tcDadosTomador2.Endereco.Complemento;
+                        endereco.Bairro = tcDadosTomador2.Endereco.Bairro;
                         endereco.CodigoMunicipioSpecified = true;
                         endereco.CodigoMunicipio = tcDadosTomador2.Endereco.CodigoMunicipio;
                         // As in ConverteGerarNfseEnvio, only Uf "EX" keeps the customer's own
                         // country code.
                         endereco.CodigoPais = (tcDadosTomador2.Endereco.Uf.Equals("EX", StringComparison.OrdinalIgnoreCase) ? tcDadosTomador2.Endereco.CodigoPais.ToString() : "1058");
+                        endereco.UfSpecified = true;
                         endereco.Uf = RetornaUF(tcDadosTomador2.Endereco.Uf);
                         endereco.Cep = tcDadosTomador2.Endereco.Cep;
                         tcDadosTomador.Endereco = endereco;
@@ -820,6 +823,7 @@ namespace plugins
 						{
 							CpfCnpj = new nfse_simpliss203.tcCpfCnpj
 							{
+								ItemElementName = ((orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
 								Item = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item
 							},
 							InscricaoMunicipal = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal,
@@ -953,7 +957,7 @@ namespace plugins
 				respostaModificada.Append("<Tipo>").Append(tipoRps).Append("</Tipo>");
 				respostaModificada.Append("</IdentificacaoRps>");
 				respostaModificada.Append("<DataEmissao>").Append(xmlDataEmissao[0].InnerText).Append("</DataEmissao>");
-				respostaModificada.Append("<Status>0</Status>");
+				respostaModificada.Append("<Status>1</Status>");
 				respostaModificada.Append("</Rps>");
 				respostaModificada.Append("<Competencia>").Append(xmlDataEmissao[0].InnerText).Append("</Competencia>");
 				respostaModificada.Append("</InfDeclaracaoPrestacaoServico>");

@@ -54,11 +54,28 @@ public class ServicoTests : IClassFixture<SimplISS>
         return nos.Count > 0 ? nos[0].InnerText : null;
     }
 
-    string Enviar(string cnpj, string rps)
+    // A provider is known by its CPF (11 digits) or its CNPJ.
+    static ItemChoiceType Tipo(string cpfCnpj)
     {
+        return cpfCnpj.Length == 11 ? ItemChoiceType.CPF : ItemChoiceType.CNPJ;
+    }
+
+    // One batch of the example's RPS, under the given numbers and ids.
+    string Enviar(string cnpj, params string[] rps)
+    {
+        ItemChoiceType tipo = Tipo(cnpj);
         BeltaroEnviarLoteRpsEnvio envio = Ler<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml");
+        envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName = tipo;
         envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item = cnpj;
-        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = rps;
+        envio.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps = rps.Length;
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps = new tcDeclaracaoPrestacaoServico[rps.Length];
+        for (int i = 0; i < rps.Length; i++)
+        {
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i] = Ler<BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml").EnviarLoteRpsEnvio.LoteRps.ListaRps[0];
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = rps[i];
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.Id = rps[i];
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = tipo;
+        }
         string resposta = null;
         plugin.BeltaroEnviarLoteRps(envio, url, null, ref resposta);
         return resposta;
@@ -67,6 +84,7 @@ public class ServicoTests : IClassFixture<SimplISS>
     string ConsultarLote(string cnpj, string protocolo)
     {
         BeltaroConsultarLoteRpsEnvio envio = Ler<BeltaroConsultarLoteRpsEnvio>("ConsultarLoteRps.xml");
+        envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = Tipo(cnpj);
         envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item = cnpj;
         envio.ConsultarLoteRpsEnvio.Protocolo = protocolo;
         string resposta = null;
@@ -77,20 +95,21 @@ public class ServicoTests : IClassFixture<SimplISS>
     [Fact]
     public void GerarNfseGuardaARespostaEOLoteEConsultadoPeloArquivoEDepoisPelaFaixa()
     {
-        Configurar("10000000000101", "gerarNFSe=sim");
-        string numero = Primeiro(Enviar("10000000000101", "0042"), "Protocolo");
-        string guardado = File.ReadAllText(Path.Combine("lotes", "10000000000101." + numero));
+        // The provider is known by its CPF, which the query by range must send as such.
+        Configurar("10000000101", "gerarNFSe=sim");
+        string numero = Primeiro(Enviar("10000000101", "0042"), "Protocolo");
+        string guardado = File.ReadAllText(Path.Combine("lotes", "10000000101." + numero));
         Assert.Equal("14.01", Primeiro(guardado, "ItemListaServico"));
         Assert.Equal("5.00", Primeiro(guardado, "ValorIss"));
         Assert.Equal("4520001", Primeiro(guardado, "CodigoCnae"));
 
-        string doArquivo = ConsultarLote("10000000000101", numero);
+        string doArquivo = ConsultarLote("10000000101", numero);
         Assert.Equal("4", Primeiro(doArquivo, "Situacao"));
         Assert.Equal(numero, Primeiro(doArquivo, "Numero"));
         Assert.Contains("<IdentificacaoRps><Numero>42</Numero><Serie>A</Serie>", doArquivo);
 
-        File.Delete(Path.Combine("lotes", "10000000000101." + numero));
-        string daFaixa = ConsultarLote("10000000000101", numero);
+        File.Delete(Path.Combine("lotes", "10000000101." + numero));
+        string daFaixa = ConsultarLote("10000000101", numero);
         Assert.Equal("4", Primeiro(daFaixa, "Situacao"));
         Assert.Equal(numero, Primeiro(daFaixa, "Numero"));
         Assert.Contains("<IdentificacaoRps><Numero>42</Numero><Serie>E</Serie>", daFaixa);
@@ -99,13 +118,17 @@ public class ServicoTests : IClassFixture<SimplISS>
     [Fact]
     public void LoteRecebidoPeloServicoEConsultadoPeloProtocolo()
     {
-        string recebido = Enviar("10000000000202", "7");
+        string recebido = Enviar("10000000000202", "7", "8");
         string protocolo = Primeiro(recebido, "Protocolo");
         Assert.Equal("1", Primeiro(recebido, "NumeroLote"));
         string lote = ConsultarLote("10000000000202", protocolo);
         Assert.Equal("4", Primeiro(lote, "Situacao"));
         Assert.NotNull(Primeiro(lote, "CodigoVerificacao"));
         Assert.Contains("<IdentificacaoRps><Numero>7</Numero><Serie>A</Serie>", lote);
+        Assert.Contains("<InfDeclaracaoPrestacaoServico Id=\"I7\"", lote);
+        Assert.Contains("<InfDeclaracaoPrestacaoServico Id=\"I8\"", lote);
+        Assert.Equal("Centro", Primeiro(lote, "Bairro"));
+        Assert.Equal("SC", Primeiro(lote, "Uf"));
         Assert.Null(Primeiro(lote, "ListaMensagemRetorno"));
     }
 
@@ -183,5 +206,15 @@ public class ServicoTests : IClassFixture<SimplISS>
         Assert.NotNull(Primeiro(cancelada, "DataHora"));
         Assert.Null(Primeiro(cancelada, "ListaMensagemRetorno"));
         Assert.Equal("E79", Primeiro(outraVez, "Codigo"));
+
+        // A provider known by its CPF is cancelled under its Cpf.
+        Configurar("10000000707", "gerarNFSe=sim");
+        string doCpf = Primeiro(Enviar("10000000707", "3"), "Protocolo");
+        envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = Tipo("10000000707");
+        envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = "10000000707";
+        envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = "2026" + doCpf.PadLeft(8, '0');
+        string doCpfCancelada = null;
+        plugin.BeltaroCancelarNfse(envio, url, null, ref doCpfCancelada);
+        Assert.NotNull(Primeiro(doCpfCancelada, "DataHora"));
     }
 }

@@ -66,6 +66,12 @@ namespace simpliss
             return no?.InnerText.Trim();
         }
 
+        // A provider is its document's element and number, so a Cpf is never taken for a Cnpj.
+        static string Prestador(XmlNode cpfCnpj)
+        {
+            return cpfCnpj.FirstChild.LocalName + " " + cpfCnpj.InnerText.Trim();
+        }
+
         // Numbers are compared as numbers, so "00000007" is 7.
         static long Numero(string texto)
         {
@@ -125,13 +131,13 @@ namespace simpliss
                             return Erro(raiz, "E86", "Protocolo " + Valor(envio, "Protocolo") + " nao encontrado.", "Confira o protocolo devolvido no envio do lote.");
                         return Resposta(raiz, "<Situacao>4</Situacao><ListaNfse>" + CompNfse(lote) + "</ListaNfse>");
                     case "ConsultarNfseRps":
-                        Nfse procurada = PorRps(Valor(envio, "Prestador", "CpfCnpj"), envio["IdentificacaoRps", NS]);
+                        Nfse procurada = PorRps(Prestador(envio["Prestador", NS]["CpfCnpj", NS]), envio["IdentificacaoRps", NS]);
                         Nfse nota = notas.FirstOrDefault(n => MesmoRps(n, procurada));
                         if (nota == null)
                             return Erro(raiz, "E4", "RPS " + procurada.Rps + " nao encontrado.", "Confira o numero, a serie e o tipo do RPS.");
                         return Resposta(raiz, CompNfse(new[] { nota }));
                     case "ConsultarNfseFaixa":
-                        string prestador = Valor(envio, "Prestador", "CpfCnpj");
+                        string prestador = Prestador(envio["Prestador", NS]["CpfCnpj", NS]);
                         long inicial = Numero(Valor(envio, "Faixa", "NumeroNfseInicial")), final = Numero(Valor(envio, "Faixa", "NumeroNfseFinal"));
                         List<Nfse> faixa = notas.Where(n => n.Prestador == prestador && n.Numero >= inicial && n.Numero <= final).ToList();
                         if (faixa.Count == 0)
@@ -139,7 +145,7 @@ namespace simpliss
                         return Resposta(raiz, "<ListaNfse>" + CompNfse(faixa) + "</ListaNfse>");
                     case "CancelarNfse":
                         XmlNode pedido = envio["Pedido", NS];
-                        prestador = Valor(pedido, "InfPedidoCancelamento", "IdentificacaoNfse", "CpfCnpj");
+                        prestador = Prestador(pedido["InfPedidoCancelamento", NS]["IdentificacaoNfse", NS]["CpfCnpj", NS]);
                         long numero = Numero(Valor(pedido, "InfPedidoCancelamento", "IdentificacaoNfse", "Numero"));
                         nota = notas.FirstOrDefault(n => n.Prestador == prestador && n.Numero == numero);
                         if (nota == null)
@@ -164,7 +170,7 @@ namespace simpliss
             List<Nfse> novas = new List<Nfse>();
             foreach (XmlElement inf in envio.GetElementsByTagName("InfDeclaracaoPrestacaoServico", NS))
             {
-                Nfse nova = PorRps(Valor(inf, "Prestador", "CpfCnpj"), inf["Rps", NS]["IdentificacaoRps", NS]);
+                Nfse nova = PorRps(Prestador(inf["Prestador", NS]["CpfCnpj", NS]), inf["Rps", NS]["IdentificacaoRps", NS]);
                 nova.Declaracao = inf.OuterXml;
                 if (notas.Concat(novas).Any(n => MesmoRps(n, nova)))
                     return Erro(raiz, "E10", "RPS " + nova.Rps + " serie " + nova.Serie + " ja emitido.", "Consulte a NFS-e deste RPS.");
