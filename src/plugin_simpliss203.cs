@@ -255,54 +255,51 @@ namespace plugins
 			}
 			// CABECALHO is sent as the header argument, and the serialized request XML as the data
 			// argument.
-			string text = nfseService.ConsultarNfseRps(CABECALHO, xml);
-			Log.WriteLine("RESPOSTA\r\n" + text);
+			string retorno = nfseService.ConsultarNfseRps(CABECALHO, xml);
+			Log.WriteLine("RESPOSTA\r\n" + retorno);
 			try{
 				// A leading byte-order-mark character is removed first, so that LoadXml does not
 				// fail on it.
-				text = text.TrimStart('\ufeff');
+				retorno = retorno.TrimStart('\ufeff');
 				XmlDocument xmlDocument = new XmlDocument();
-				xmlDocument.LoadXml(text);
+				xmlDocument.LoadXml(retorno);
 				// The "*" namespace argument matches these names in any namespace, in document
 				// order. Index 0 is therefore the first occurrence anywhere in the response,
 				// wherever it sits in the tree.
-				XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("DataEmissao", "*");
-				XmlNodeList elementsByTagName2 = xmlDocument.GetElementsByTagName("DataEmissao", "*");
-				XmlNodeList elementsByTagName3 = xmlDocument.GetElementsByTagName("Numero", "*");
-				XmlNodeList elementsByTagName4 = xmlDocument.GetElementsByTagName("Serie", "*");
-				XmlNodeList elementsByTagName5 = xmlDocument.GetElementsByTagName("CodigoVerificacao", "*");
-				XmlNodeList elementsByTagName6 = xmlDocument.GetElementsByTagName("OptanteSimplesNacional", "*");
-				XmlNodeList elementsByTagName7 = xmlDocument.GetElementsByTagName("IdentificacaoRps", "*");
-				XmlNodeList elementsByTagName8 = xmlDocument.GetElementsByTagName("ListaMensagemRetorno", "*");
-				XmlNodeList elementsByTagName9 = xmlDocument.GetElementsByTagName("Codigo", "*");
-				XmlNodeList elementsByTagName10 = xmlDocument.GetElementsByTagName("Mensagem", "*");
-				XmlNodeList elementsByTagName11 = xmlDocument.GetElementsByTagName("Correcao", "*");
+				XmlNodeList xmlDataEmissao = xmlDocument.GetElementsByTagName("DataEmissao", "*");
+				XmlNodeList xmlNumero = xmlDocument.GetElementsByTagName("Numero", "*");
+				XmlNodeList xmlSerie = xmlDocument.GetElementsByTagName("Serie", "*");
+				XmlNodeList xmlCodigoVerificacao = xmlDocument.GetElementsByTagName("CodigoVerificacao", "*");
+				XmlNodeList xmlListaMensagemRetorno = xmlDocument.GetElementsByTagName("ListaMensagemRetorno", "*");
+				XmlNodeList xmlCodigo = xmlDocument.GetElementsByTagName("Codigo", "*");
+				XmlNodeList xmlMensagem = xmlDocument.GetElementsByTagName("Mensagem", "*");
+				XmlNodeList xmlCorrecao = xmlDocument.GetElementsByTagName("Correcao", "*");
 				XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
 				xmlNamespaceManager.AddNamespace("ns", "http://www.abrasf.org.br/nfse.xsd");
 				// This XPath only matches elements in the ABRASF namespace. When it finds nothing,
 				// the second Numero in document order is used instead. That assumes the first
 				// Numero is the NFS-e number and the second is the RPS number, and it throws if
 				// there is only one.
-				XmlNode xmlNode = xmlDocument.SelectSingleNode("//ns:IdentificacaoRps/ns:Numero", xmlNamespaceManager);
+				XmlNode xmlNumeroRps = xmlDocument.SelectSingleNode("//ns:IdentificacaoRps/ns:Numero", xmlNamespaceManager);
 				// Only a ListaMensagemRetorno with children counts as an error. An empty list
 				// element falls through to the success path. The first Codigo, Mensagem and
 				// Correcao in the document are used, and a missing Correcao makes the indexer
 				// throw, which lands in the catch below.
-				if (elementsByTagName8.Count > 0 && elementsByTagName8[0].HasChildNodes)
+				if (xmlListaMensagemRetorno.Count > 0 && xmlListaMensagemRetorno[0].HasChildNodes)
 				{
-					resposta = "<ConsultarNfseRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" + elementsByTagName9[0].InnerText + "</Codigo><Mensagem>" + elementsByTagName10[0].InnerText + "</Mensagem><Correcao>" + elementsByTagName11[0].InnerText + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
+					resposta = "<ConsultarNfseRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" + xmlCodigo[0].InnerText + "</Codigo><Mensagem>" + xmlMensagem[0].InnerText + "</Mensagem><Correcao>" + xmlCorrecao[0].InnerText + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
 					return;
 				}
 				else
 				{
 					// When the response has no Numero at all, resposta is left as the caller
 					// passed it.
-					if (elementsByTagName3.Count <= 0)
+					if (xmlNumero.Count <= 0)
 					{
 						return;
 					}
-					string text2 = ((xmlNode != null) ? xmlNode.InnerText : elementsByTagName3[1].InnerText);
-					resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse><Nfse><InfNfse><Numero>" + elementsByTagName3[0].InnerText + "</Numero><CodigoVerificacao>" + elementsByTagName5[0].InnerText + "</CodigoVerificacao><DataEmissao>" + elementsByTagName[0].InnerText + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + text2 + "</Numero><Serie>" + elementsByTagName4[0].InnerText + "</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + elementsByTagName[0].InnerText + "</DataEmissao><Status>1</Status></Rps><Competencia>" + elementsByTagName[0].InnerText + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ConsultarNfseRpsResposta>";
+					string numRps = ((xmlNumeroRps != null) ? xmlNumeroRps.InnerText : xmlNumero[1].InnerText);
+					resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse><Nfse><InfNfse><Numero>" + xmlNumero[0].InnerText + "</Numero><CodigoVerificacao>" + xmlCodigoVerificacao[0].InnerText + "</CodigoVerificacao><DataEmissao>" + xmlDataEmissao[0].InnerText + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + numRps + "</Numero><Serie>" + xmlSerie[0].InnerText + "</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + xmlDataEmissao[0].InnerText + "</DataEmissao><Status>1</Status></Rps><Competencia>" + xmlDataEmissao[0].InnerText + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ConsultarNfseRpsResposta>";
 					return;
 				}
 			}
@@ -336,43 +333,42 @@ namespace plugins
 				nfseService.ClientCertificates.Add(certificado);
 				Log.WriteLine("Adicionado certificado");
 			}
-			string text = nfseService.ConsultarNfseFaixa(CABECALHO, xml);
-			Log.WriteLine("RESPOSTA\r\n" + text);
+			string retorno = nfseService.ConsultarNfseFaixa(CABECALHO, xml);
+			Log.WriteLine("RESPOSTA\r\n" + retorno);
 			try
 			{
-				text = text.TrimStart('\ufeff');
+				retorno = retorno.TrimStart('\ufeff');
 				XmlDocument xmlDocument = new XmlDocument();
-				xmlDocument.LoadXml(text);
-				XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("DataEmissao", "*");
-				XmlNodeList elementsByTagName2 = xmlDocument.GetElementsByTagName("Numero", "*");
-				XmlNodeList elementsByTagName3 = xmlDocument.GetElementsByTagName("CodigoVerificacao", "*");
-				XmlNodeList elementsByTagName4 = xmlDocument.GetElementsByTagName("OptanteSimplesNacional", "*");
-				XmlNodeList elementsByTagName5 = xmlDocument.GetElementsByTagName("ListaMensagemRetorno", "*");
-				XmlNodeList elementsByTagName6 = xmlDocument.GetElementsByTagName("Codigo", "*");
-				XmlNodeList elementsByTagName7 = xmlDocument.GetElementsByTagName("Mensagem", "*");
-				XmlNodeList elementsByTagName8 = xmlDocument.GetElementsByTagName("Correcao", "*");
+				xmlDocument.LoadXml(retorno);
+				XmlNodeList xmlDataEmissao = xmlDocument.GetElementsByTagName("DataEmissao", "*");
+				XmlNodeList xmlNumero = xmlDocument.GetElementsByTagName("Numero", "*");
+				XmlNodeList xmlCodigoVerificacao = xmlDocument.GetElementsByTagName("CodigoVerificacao", "*");
+				XmlNodeList xmlListaMensagemRetorno = xmlDocument.GetElementsByTagName("ListaMensagemRetorno", "*");
+				XmlNodeList xmlCodigo = xmlDocument.GetElementsByTagName("Codigo", "*");
+				XmlNodeList xmlMensagem = xmlDocument.GetElementsByTagName("Mensagem", "*");
+				XmlNodeList xmlCorrecao = xmlDocument.GetElementsByTagName("Correcao", "*");
 				XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
 				xmlNamespaceManager.AddNamespace("ns", "http://www.abrasf.org.br/nfse.xsd");
-				XmlNode xmlNode = xmlDocument.SelectSingleNode("//ns:IdentificacaoRps/ns:Numero", xmlNamespaceManager);
+				XmlNode xmlNumeroRps = xmlDocument.SelectSingleNode("//ns:IdentificacaoRps/ns:Numero", xmlNamespaceManager);
 				// As in the RPS query, only a ListaMensagemRetorno with children is reported as an
 				// error. The error reply here carries no Correcao when the exception path is
 				// taken.
-				if (elementsByTagName5.Count > 0)
+				if (xmlListaMensagemRetorno.Count > 0)
 				{
-					if (elementsByTagName5[0].HasChildNodes)
+					if (xmlListaMensagemRetorno[0].HasChildNodes)
 					{
-						resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" + elementsByTagName6[0].InnerText + "</Codigo><Mensagem>" + elementsByTagName7[0].InnerText + "</Mensagem><Correcao>" + elementsByTagName8[0].InnerText + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
+						resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>" + xmlCodigo[0].InnerText + "</Codigo><Mensagem>" + xmlMensagem[0].InnerText + "</Mensagem><Correcao>" + xmlCorrecao[0].InnerText + "</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
 						return;
 					}
 				}
 				// With no Numero in the reply, resposta stays as passed in.
 				// BeltaroConsultarLoteRps checks for exactly that empty result.
-				if (elementsByTagName2.Count > 0)
+				if (xmlNumero.Count > 0)
 				{
-					string text2 = ((xmlNode != null) ? xmlNode.InnerText : elementsByTagName2[1].InnerText);
+					string numRps = ((xmlNumeroRps != null) ? xmlNumeroRps.InnerText : xmlNumero[1].InnerText);
 					// Only the first NFS-e of the reply is returned, even when a range was asked
 					// for. The RPS series is always written as "E" and Tipo as 1.
-					resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse><InfNfse><Numero>" + elementsByTagName2[0].InnerText + "</Numero><CodigoVerificacao>" + elementsByTagName3[0].InnerText + "</CodigoVerificacao><DataEmissao>" + elementsByTagName[0].InnerText + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + text2 + "</Numero><Serie>E</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + elementsByTagName[0].InnerText + "</DataEmissao><Status>1</Status></Rps><Competencia>" + elementsByTagName[0].InnerText + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
+					resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse><InfNfse><Numero>" + xmlNumero[0].InnerText + "</Numero><CodigoVerificacao>" + xmlCodigoVerificacao[0].InnerText + "</CodigoVerificacao><DataEmissao>" + xmlDataEmissao[0].InnerText + "</DataEmissao><DeclaracaoPrestacaoServico><InfDeclaracaoPrestacaoServico><Rps><IdentificacaoRps><Numero>" + numRps + "</Numero><Serie>E</Serie><Tipo>1</Tipo></IdentificacaoRps><DataEmissao>" + xmlDataEmissao[0].InnerText + "</DataEmissao><Status>1</Status></Rps><Competencia>" + xmlDataEmissao[0].InnerText + "</Competencia></InfDeclaracaoPrestacaoServico></DeclaracaoPrestacaoServico></InfNfse></Nfse></CompNfse></ListaNfse></ConsultarNfseFaixaResposta>";
 				}
 			}
 			catch (Exception ex)
