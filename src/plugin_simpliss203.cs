@@ -203,8 +203,7 @@ namespace plugins
 						}
 					}
 				};
-				BeltaroConsultarNfseEnvio envio2 = beltaroConsultarNfseEnvio;
-				BeltaroConsultarNfse(envio2, url, certificado, ref resposta);
+				BeltaroConsultarNfse(beltaroConsultarNfseEnvio, url, certificado, ref resposta);
 				if (!string.IsNullOrEmpty(resposta))
 				{
 					// BeltaroConsultarNfse has already rewritten the service reply into a
@@ -606,7 +605,6 @@ namespace plugins
                 // Competencia is always the RPS issue date, not the source Competencia.
                 infDeclaracaoPrestacaoServico.Competencia = rps2.DataEmissao;
                 int codigoMunicipio = envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio;
-                int codigoMunicipio2 = infDeclaracaoPrestacaoServico2.Servico.CodigoMunicipio;
                 infDeclaracaoPrestacaoServico.RegimeEspecialTributacaoSpecified = infDeclaracaoPrestacaoServico2.RegimeEspecialTributacaoSpecified;
                 infDeclaracaoPrestacaoServico.RegimeEspecialTributacao = infDeclaracaoPrestacaoServico2.RegimeEspecialTributacao;
                 infDeclaracaoPrestacaoServico.OptanteSimplesNacional = infDeclaracaoPrestacaoServico2.OptanteSimplesNacional;
@@ -733,7 +731,7 @@ namespace plugins
 
 		public nfse_simpliss203.ConsultarLoteRpsEnvio ConverteConsultarLoteRpsEnvio(ConsultarLoteRpsEnvio orig)
 		{
-			nfse_simpliss203.ConsultarLoteRpsEnvio result = new nfse_simpliss203.ConsultarLoteRpsEnvio
+			return new nfse_simpliss203.ConsultarLoteRpsEnvio
 			{
 				Prestador = new nfse_simpliss203.tcIdentificacaoPrestador
 				{
@@ -746,12 +744,11 @@ namespace plugins
 				},
 				Protocolo = orig.Protocolo
 			};
-			return result;
 		}
 
 		public nfse_simpliss203.ConsultarNfseRpsEnvio ConverteConsultarNfseRpsEnvio(ConsultarNfseRpsEnvio orig)
 		{
-			nfse_simpliss203.ConsultarNfseRpsEnvio result = new nfse_simpliss203.ConsultarNfseRpsEnvio
+			return new nfse_simpliss203.ConsultarNfseRpsEnvio
 			{
 				Prestador = new nfse_simpliss203.tcIdentificacaoPrestador
 				{
@@ -769,7 +766,6 @@ namespace plugins
 					Tipo = orig.IdentificacaoRps.Tipo
 				}
 			};
-			return result;
 		}
 
 		public nfse_simpliss203.ConsultarNfseFaixaEnvio ConverteConsultarNfseEnvio(ConsultarNfseFaixaEnvio orig)
@@ -808,7 +804,7 @@ namespace plugins
 
 		public nfse_simpliss203.CancelarNfseEnvio ConverteCancelarNfseEnvio(CancelarNfseEnvio orig)
 		{
-			nfse_simpliss203.CancelarNfseEnvio result = new nfse_simpliss203.CancelarNfseEnvio
+			return new nfse_simpliss203.CancelarNfseEnvio
 			{
 				Pedido = new nfse_simpliss203.tcPedidoCancelamento
 				{
@@ -830,7 +826,6 @@ namespace plugins
 					}
 				}
 			};
-			return result;
 		}
 
 		private nfse_simpliss203.tsItemListaServico RetornaItemLista(string itemlista)
@@ -912,7 +907,6 @@ namespace plugins
 				XmlNodeList xmlDataEmissao = doc.GetElementsByTagName("DataEmissao");
 				XmlNodeList xmlCodigoVerificacao = doc.GetElementsByTagName("CodigoVerificacao");
 				XmlNodeList xmlIdentificacaoRps = doc.GetElementsByTagName("IdentificacaoRps");
-				XmlNodeList xmlInfDeclaracaoPrestacaoServico = doc.GetElementsByTagName("InfDeclaracaoPrestacaoServico");
 				string numRps = string.Empty;
 				string serieRps = string.Empty;
 				string tipoRps = string.Empty;
