@@ -493,9 +493,9 @@ namespace plugins
             servico.NumeroProcesso = servico2.NumeroProcesso;
             infDeclaracaoPrestacaoServico.Prestador = new nfse_simpliss203.tcIdentificacaoPrestador();
             infDeclaracaoPrestacaoServico.Prestador.CpfCnpj = new nfse_simpliss203.tcCpfCnpj();
-            // A non-zero source choice value maps to CPF and zero maps to CNPJ. The same mapping
+            // A source CNPJ stays CNPJ, and any other choice maps to CPF. The same mapping
             // is repeated for every CpfCnpj in this file.
-            infDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = ((infDeclaracaoPrestacaoServico2.Prestador.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ);
+            infDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = ((infDeclaracaoPrestacaoServico2.Prestador.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ);
             // The provider's CPF/CNPJ and municipal registration come from the batch header, not
             // from the RPS itself.
             infDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
@@ -513,7 +513,7 @@ namespace plugins
                     if (tomador.IdentificacaoTomador.CpfCnpj != null)
                     {
                         tomador2.IdentificacaoTomador.CpfCnpj = new nfse_simpliss203.tcCpfCnpj();
-                        tomador2.IdentificacaoTomador.CpfCnpj.ItemElementName = ((tomador.IdentificacaoTomador.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ);
+                        tomador2.IdentificacaoTomador.CpfCnpj.ItemElementName = ((tomador.IdentificacaoTomador.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ);
                         tomador2.IdentificacaoTomador.CpfCnpj.Item = tomador.IdentificacaoTomador.CpfCnpj.Item;
                     }
                     tomador2.IdentificacaoTomador.InscricaoMunicipal = tomador.IdentificacaoTomador.InscricaoMunicipal;
@@ -568,7 +568,7 @@ namespace plugins
                     NumeroLote = orig.LoteRps.NumeroLote,
                     CpfCnpj = new nfse_simpliss203.tcCpfCnpj
                     {
-                        ItemElementName = ((orig.LoteRps.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
+                        ItemElementName = ((orig.LoteRps.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
                         Item = orig.LoteRps.CpfCnpj.Item
                     },
                     InscricaoMunicipal = orig.LoteRps.InscricaoMunicipal,
@@ -672,7 +672,7 @@ namespace plugins
                 }
                 infDeclaracaoPrestacaoServico.Prestador = new nfse_simpliss203.tcIdentificacaoPrestador();
                 infDeclaracaoPrestacaoServico.Prestador.CpfCnpj = new nfse_simpliss203.tcCpfCnpj();
-                infDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = ((orig.LoteRps.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ);
+                infDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = ((orig.LoteRps.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ);
                 infDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
                 infDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal = orig.LoteRps.InscricaoMunicipal;
                 nfse_simpliss203.tcDadosTomador tcDadosTomador;
@@ -688,7 +688,7 @@ namespace plugins
                         if (tcDadosTomador2.IdentificacaoTomador.CpfCnpj != null)
                         {
                             tcDadosTomador.IdentificacaoTomador.CpfCnpj = new nfse_simpliss203.tcCpfCnpj();
-                            tcDadosTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = ((tcDadosTomador2.IdentificacaoTomador.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ);
+                            tcDadosTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = ((tcDadosTomador2.IdentificacaoTomador.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ);
                             tcDadosTomador.IdentificacaoTomador.CpfCnpj.Item = tcDadosTomador2.IdentificacaoTomador.CpfCnpj.Item;
                         }
                         // The customer's municipal registration is sent only when the customer's
@@ -737,7 +737,7 @@ namespace plugins
 				{
 					CpfCnpj = new nfse_simpliss203.tcCpfCnpj
 					{
-						ItemElementName = ((orig.Prestador.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
+						ItemElementName = ((orig.Prestador.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
 						Item = orig.Prestador.CpfCnpj.Item
 					},
 					InscricaoMunicipal = orig.Prestador.InscricaoMunicipal
@@ -754,7 +754,7 @@ namespace plugins
 				{
 					CpfCnpj = new nfse_simpliss203.tcCpfCnpj
 					{
-						ItemElementName = ((orig.Prestador.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
+						ItemElementName = ((orig.Prestador.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
 						Item = orig.Prestador.CpfCnpj.Item
 					},
 					InscricaoMunicipal = orig.Prestador.InscricaoMunicipal
@@ -776,7 +776,7 @@ namespace plugins
 				{
 					CpfCnpj = new nfse_simpliss203.tcCpfCnpj
 					{
-						ItemElementName = ((orig.Prestador.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
+						ItemElementName = ((orig.Prestador.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
 						Item = orig.Prestador.CpfCnpj.Item
 					},
 					InscricaoMunicipal = orig.Prestador.InscricaoMunicipal
@@ -815,7 +815,7 @@ namespace plugins
 						{
 							CpfCnpj = new nfse_simpliss203.tcCpfCnpj
 							{
-								ItemElementName = ((orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName != 0) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
+								ItemElementName = ((orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName != ItemChoiceType.CNPJ) ? nfse_simpliss203.ItemChoiceType.CPF : nfse_simpliss203.ItemChoiceType.CNPJ),
 								Item = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item
 							},
 							InscricaoMunicipal = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal,
