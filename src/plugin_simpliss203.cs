@@ -77,11 +77,11 @@ namespace plugins
                 resposta = ChamarServico(ConverteEnviarLoteRpsEnvio(envio.EnviarLoteRpsEnvio, envio), url, certificado, (servico, xml) => servico.RecepcionarLoteRps(CABECALHO, xml));
                 return;
             }
-            string text = ChamarServico(ConverteGerarNfseEnvio(envio), url, certificado, (servico, xml) => servico.GerarNfse(CABECALHO, xml));
+            string retorno = ChamarServico(ConverteGerarNfseEnvio(envio), url, certificado, (servico, xml) => servico.GerarNfse(CABECALHO, xml));
             try
             {
                 XmlDocument xmlDocument = new XmlDocument();
-                xmlDocument.LoadXml(text);
+                xmlDocument.LoadXml(retorno);
                 XmlNodeList listaMensagemRetorno = xmlDocument.GetElementsByTagName("ListaMensagemRetorno", "*");
                 if (listaMensagemRetorno.Count > 0 && listaMensagemRetorno[0].HasChildNodes)
                 {
@@ -90,7 +90,7 @@ namespace plugins
                 }
                 string numero = xmlDocument.GetElementsByTagName("Numero", "*")[0].InnerText;
                 Directory.CreateDirectory("lotes");
-                File.WriteAllText(Path.Combine("lotes", cpfCnpj + "." + numero), text);
+                File.WriteAllText(Path.Combine("lotes", cpfCnpj + "." + numero), retorno);
                 resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</NumeroLote><DataRecebimento>" + xmlDocument.GetElementsByTagName("DataEmissao", "*")[0].InnerText + "</DataRecebimento><Protocolo>" + numero + "</Protocolo></EnviarLoteRpsResposta>";
             }
             catch (Exception ex)
@@ -130,9 +130,9 @@ namespace plugins
             {
                 nfseService.ClientCertificates.Add(certificado);
             }
-            string text = operacao(nfseService, xml);
-            Log.WriteLine("RESPOSTA\r\n" + text);
-            return text.TrimStart('\ufeff');
+            string retorno = operacao(nfseService, xml);
+            Log.WriteLine("RESPOSTA\r\n" + retorno);
+            return retorno.TrimStart('\ufeff');
         }
 
 		public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
@@ -783,21 +783,21 @@ namespace plugins
 				},
 				Faixa = new nfse_simpliss203.ConsultarNfseFaixaEnvioFaixa()
 			};
-			string text = orig.Faixa.NumeroNfseInicial;
-			string text2 = orig.Faixa.NumeroNfseFinal;
+			string numeroInicial = orig.Faixa.NumeroNfseInicial;
+			string numeroFinal = orig.Faixa.NumeroNfseFinal;
 			// Only when both trimmed numbers are longer than 11 characters are the first four
 			// characters cut off and the rest parsed as a long, which drops leading zeros. For
 			// example, "202400000123" becomes "00000123" and then "123". If either number is 11
 			// characters or shorter, both are sent unchanged. The cut is taken from the untrimmed
 			// string, so leading spaces count toward the four characters. A non-numeric remainder
 			// throws FormatException.
-			if (!(text.Trim().Length <= 11 || text2.Trim().Length <= 11))
+			if (!(numeroInicial.Trim().Length <= 11 || numeroFinal.Trim().Length <= 11))
 			{
-				text = long.Parse(text.Substring(4)).ToString();
-				text2 = long.Parse(text2.Substring(4)).ToString();
+				numeroInicial = long.Parse(numeroInicial.Substring(4)).ToString();
+				numeroFinal = long.Parse(numeroFinal.Substring(4)).ToString();
 			}
-			result.Faixa.NumeroNfseInicial = text;
-			result.Faixa.NumeroNfseFinal = text2;
+			result.Faixa.NumeroNfseInicial = numeroInicial;
+			result.Faixa.NumeroNfseFinal = numeroFinal;
 			result.Pagina = orig.Pagina;
 			return result;
 		}
